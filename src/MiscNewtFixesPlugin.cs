@@ -485,7 +485,7 @@ namespace BriviTo.MiscNewtFixes
         // Stage Seed plus the patterns it spawns on
         static System.Random MakeRng(SceneObjectToggleGroup[] groups, string scene)
         {
-            Run run = Run.instance;
+            Run run = RoR2.Run.instance;
 
             // Mixes both halves of the 64-bit run seed with the stage clear count. The same run,
             // stage and picks therefore give the same rerolls. Without a run, the tick count is
