@@ -71,7 +71,7 @@ namespace BepInEx.Configuration
             var bound = entries.Find(entry => entry.Section == section && entry.Key == key);
             if (bound != null) return (ConfigEntry<T>)bound;
 
-            var created = new ConfigEntry<T>(this, section, key, description, defaultValue);
+            var created = new ConfigEntry<T>(section, key, description, defaultValue);
             if (fileValues.TryGetValue(section + "\n" + key, out string text))
                 created.value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
             entries.Add(created);
@@ -79,7 +79,7 @@ namespace BepInEx.Configuration
             return created;
         }
 
-        internal void Save()
+        void Save()
         {
             var text = new StringBuilder();
             foreach (string section in entries.Select(entry => entry.Section).Distinct())
@@ -107,28 +107,17 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        readonly ConfigFile file;
         internal T value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, string description, T defaultValue)
+        internal ConfigEntry(string section, string key, string description, T defaultValue)
         {
-            this.file = file;
             Section = section;
             Key = key;
             Description = description;
             value = defaultValue;
         }
 
-        /// <summary>Setting it writes the file.</summary>
-        public T Value
-        {
-            get { return value; }
-            set
-            {
-                this.value = value;
-                file.Save();
-            }
-        }
+        public T Value { get { return value; } }
 
         internal override string Text
         {
