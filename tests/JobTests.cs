@@ -25,6 +25,7 @@ namespace Tests
         [Fact]
         public void Settings_EightSwitchesOnByDefault_AndFalseInTheFileBeforeTheStartTurnsItsFixOff()
         {
+            Assert.NotNull(Play.Plugin);
             string file = Path.Combine("BepInEx", "config", MiscNewtFixesPlugin.GUID + ".cfg");
             Assert.Equal(new[]
             {
