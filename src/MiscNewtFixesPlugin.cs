@@ -31,18 +31,18 @@ namespace BriviTo.MiscNewtFixes
 
         void Awake()
         {
-            Log = base.Logger;
+            Log = Logger;
 
-            CfgFixDistantRoost = base.Config.Bind(GeneralSection, "Fix Distant Roost Newt Spawn", true,
+            CfgFixDistantRoost = Config.Bind(GeneralSection, "Fix Distant Roost Newt Spawn", true,
                 "\"Fixes\" the newt spawns on Distant Roost by increasing the minimum amount of Newt Alter spawns to 1. " +
                 "Note that in vanilla, Distant Roost is seemingly the only map that is intended to have 0-1 newt alter spawns.");
 
-            CfgScorchedAcresMinimum = base.Config.Bind(GeneralSection, "Scorched Acres Minimum Newt Spawns", true,
+            CfgScorchedAcresMinimum = Config.Bind(GeneralSection, "Scorched Acres Minimum Newt Spawns", true,
                 "Scorched acres can spawn 0-2 newt alters, but an extra 3rd is always guaranteed. Increasing the minimum spawned to 2 fixes an issue " +
                 "in this mod where, when the bridge to one of the newt alters is cut off, another newt alter can still spawn. " +
                 "(I highly suggest keeping this on, unless you turn off the bridge fix for this stage.)");
 
-            NewtFixer.BindConfig(base.Config);
+            NewtFixer.BindConfig(Config);
 
             var harmony = new Harmony(GUID);
             harmony.PatchAll(typeof(ToggleGroupAppliedPatch));
