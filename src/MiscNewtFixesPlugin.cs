@@ -158,7 +158,7 @@ namespace BriviTo.MiscNewtFixes
             public string Piece;
             public string Why;
             public bool WhenMissing;
-            public Vector3 Spot;
+            public Vector3 Position;
             public ConfigEntry<bool> Enabled;
 
             public static BlockedSpot Door(string key, string stage, string piece, float x, float y, float z,
@@ -171,7 +171,7 @@ namespace BriviTo.MiscNewtFixes
                     Key = key,
                     Stage = stage,
                     Piece = piece,
-                    Spot = new Vector3(x, y, z),
+                    Position = new Vector3(x, y, z),
                     Why = blocker,
                     Description = "Moves the Newt Altar to another spot when it spawns behind the " + blocker + " on " + key + "." + (note == null ? "" : " " + note),
                 };
@@ -188,7 +188,7 @@ namespace BriviTo.MiscNewtFixes
                     Stage = stage,
                     Piece = piece,
                     WhenMissing = true,
-                    Spot = new Vector3(x, y, z),
+                    Position = new Vector3(x, y, z),
                     Why = "missing bridge",
                     Description = "Moves the Newt Altar to another spot when it spawns across the bridge on " + key + " and the bridge didn't spawn (" + reach + ").",
                 };
@@ -399,7 +399,7 @@ namespace BriviTo.MiscNewtFixes
                 // is not there, or a bridge that is there.
                 if (PieceIsThere(active, b.Piece) == b.WhenMissing) continue;
 
-                Spot spot = Nearest(spots, b.Spot);
+                Spot spot = Nearest(spots, b.Position);
                 if (spot == null) continue;
 
                 spot.Blocked = true;
